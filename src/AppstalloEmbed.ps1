@@ -1,0 +1,1 @@
+& (Join-Path $PSScriptRoot "$env:APPSTALLO_MODULE.ps1")

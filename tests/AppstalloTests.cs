@@ -1,0 +1,45 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+public class AppstalloTests
+{
+    private static readonly string ExeDir = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../src/bin/Release/net48"));
+
+    // Writes the module beside the EXE and starts it as a user would, from another folder.
+    private static Process Start(string module, string body)
+    {
+        File.WriteAllText(Path.Combine(ExeDir, module + ".ps1"), body);
+        ProcessStartInfo psi = new ProcessStartInfo("mono");
+        psi.ArgumentList.Add(Path.Combine(ExeDir, "Appstallo.exe"));
+        psi.ArgumentList.Add(module);
+        psi.ArgumentList.Add("extra");
+        psi.WorkingDirectory = Path.GetTempPath();
+        return Process.Start(psi);
+    }
+
+    [Fact]
+    public void RunsModuleWithoutDialog()
+    {
+        string output = Path.Combine(Path.GetTempPath(), "appstallo-run.txt");
+        using (Process app = Start("runjob", "\"$env:APPSTALLO_MODULE|$env:APPSTALLO_EXE|$PWD\" > '" + output + "'"))
+        {
+            Assert.True(app.WaitForExit(60000));
+        }
+        Assert.Equal("runjob|" + Path.Combine(ExeDir, "Appstallo.exe") + "|" + ExeDir, File.ReadAllText(output).Trim());
+    }
+
+    [Theory]
+    [InlineData("Write-Error eins; Write-Error zwei")]
+    [InlineData("throw 'kaputt'")]
+    public void ErrorsShowDialog(string body)
+    {
+        using (Process app = Start("errorjob", body))
+        using (Process xdotool = Process.Start("xdotool", "search --sync --name Appstallo key Return"))
+        {
+            Assert.True(xdotool.WaitForExit(60000), "no dialog");
+            Assert.True(app.WaitForExit(30000));
+        }
+    }
+}
