@@ -23,6 +23,7 @@ public class AppstalloTests
     public void RunsModuleWithoutDialog()
     {
         string output = Path.Combine(Path.GetTempPath(), "appstallo-run.txt");
+        File.Delete(output);
         using (Process app = Start("runjob", "\"$env:APPSTALLO_MODULE|$env:APPSTALLO_EXE|$PWD\" > '" + output + "'"))
         {
             Assert.True(app.WaitForExit(60000));
