@@ -48,7 +48,7 @@ internal class AppstalloApp
             {
                 string exe = Assembly.GetExecutingAssembly().Location;
                 ProcessStartInfo psi = new ProcessStartInfo(exe);
-                psi.Arguments = args;
+                psi.Arguments = "\"" + args + "\"";
                 psi.Verb = "runas";
                 psi.UseShellExecute = true;
                 // The elevated copy is a new process; this one always exits, and a declined UAC
