@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Management.Automation.Runspaces;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 
 namespace System.Management.Automation
@@ -40,7 +41,7 @@ namespace System.Management.Automation
 
         public void SetVariable(string name, object value)
         {
-            Assignments.Append("$" + name + "='" + Convert.ToString(value).Replace("'", "''") + "';");
+            Assignments.Append("$" + name + "='" + Regex.Replace(Convert.ToString(value), "['\u2018-\u201B]", "$0$0") + "';");
         }
     }
 
@@ -73,7 +74,7 @@ namespace System.Management.Automation
             // The variables go in front of the script itself, where pwsh's own $PSScriptRoot and
             // $PSCommandPath would otherwise hide them.
             string text = Runspace.SessionStateProxy.Assignments.ToString() + script;
-            string command = "$s='" + text.Replace("'", "''") + "';" + Host;
+            string command = "$s='" + Regex.Replace(text, "['\u2018-\u201B]", "$0$0") + "';" + Host;
             ProcessStartInfo psi = new ProcessStartInfo("pwsh", "-NoProfile -NonInteractive -OutputFormat Text -EncodedCommand "
                 + Convert.ToBase64String(Encoding.Unicode.GetBytes(command)));
             psi.UseShellExecute = false;
