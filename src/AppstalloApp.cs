@@ -39,7 +39,7 @@ internal class AppstalloApp
     private static void Main(string[] cliArgs)
     {
         // Only the first command-line argument is used as the module name; with none it is empty.
-        string args = (cliArgs != null && cliArgs.Length > 0) ? cliArgs[0] : "";
+        string moduleName = (cliArgs != null && cliArgs.Length > 0) ? cliArgs[0] : "";
 
         if (!IsAdmin())
         {
@@ -48,7 +48,7 @@ internal class AppstalloApp
             {
                 string exe = Assembly.GetExecutingAssembly().Location;
                 ProcessStartInfo psi = new ProcessStartInfo(exe);
-                psi.Arguments = "\"" + args + "\"";
+                psi.Arguments = "\"" + moduleName + "\"";
                 psi.Verb = "runas";
                 psi.UseShellExecute = true;
                 // The elevated copy is a new process; this one always exits, and a declined UAC
@@ -71,7 +71,7 @@ internal class AppstalloApp
             string exePath = Assembly.GetExecutingAssembly().Location;
             string exeDir = Path.GetDirectoryName(exePath) ?? Environment.CurrentDirectory;
             Environment.SetEnvironmentVariable("APPSTALLO_EXE", exePath, EnvironmentVariableTarget.Process);
-            Environment.SetEnvironmentVariable("APPSTALLO_MODULE", args ?? "", EnvironmentVariableTarget.Process);
+            Environment.SetEnvironmentVariable("APPSTALLO_MODULE", moduleName ?? "", EnvironmentVariableTarget.Process);
             // The script resolves relative paths against the EXE folder, not the caller's folder.
             Environment.CurrentDirectory = exeDir;
 
