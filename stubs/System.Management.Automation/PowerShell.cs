@@ -41,7 +41,7 @@ namespace System.Management.Automation
 
         public void SetVariable(string name, object value)
         {
-            Assignments.Append("$" + name + "='" + Regex.Replace(Convert.ToString(value), "['\u2018-\u201B]", "$0$0") + "';");
+            Assignments.Append("$" + name + "=" + PowerShell.Quote(Convert.ToString(value)) + ";");
         }
     }
 
@@ -57,6 +57,12 @@ namespace System.Management.Automation
         public Runspace Runspace { get; set; }
         public PSDataStreams Streams { get; } = new PSDataStreams();
         public bool HadErrors { get { return Streams.Error.Count > 0; } }
+
+        // A single-quoted literal; PowerShell reads the typographic single quotes as quotes too.
+        internal static string Quote(string text)
+        {
+            return "'" + Regex.Replace(text, "['\u2018-\u201B]", "$0$0") + "'";
+        }
 
         public static PowerShell Create()
         {
@@ -74,7 +80,7 @@ namespace System.Management.Automation
             // The variables go in front of the script itself, where pwsh's own $PSScriptRoot and
             // $PSCommandPath would otherwise hide them.
             string text = Runspace.SessionStateProxy.Assignments.ToString() + script;
-            string command = "$s='" + Regex.Replace(text, "['\u2018-\u201B]", "$0$0") + "';" + Host;
+            string command = "$s=" + Quote(text) + ";" + Host;
             ProcessStartInfo psi = new ProcessStartInfo("pwsh", "-NoProfile -NonInteractive -OutputFormat Text -EncodedCommand "
                 + Convert.ToBase64String(Encoding.Unicode.GetBytes(command)));
             psi.UseShellExecute = false;
